@@ -38,7 +38,8 @@ internal static class UiKit
 
     /// <summary>
     /// Título, slider e o valor em fmt(valor). Mexer no slider arredonda ao passo e chama
-    /// set; o refresher só mostra get() de novo.
+    /// set; o refresher só mostra get() de novo. Depois de cada set os refreshers rodam,
+    /// pois um controle pode mudar o que outro mostra (o canal de cor liga a cor própria).
     /// </summary>
     internal static void Slider(Transform row, string title, float y, float width, float min, float max, float step,
         Func<float> get, Action<float> set, Func<float, string> fmt, List<Action> refreshers)
@@ -55,6 +56,7 @@ internal static class UiKit
             s.SetValueWithoutNotify(snapped);
             shown.text = fmt(snapped);
             set(snapped);
+            Refresh(refreshers);
         });
         refreshers.Add(() =>
         {
@@ -68,8 +70,18 @@ internal static class UiKit
         Toggle t = Make<Toggle>("toggle", row, new Vector2(-width / 2f + 12f, y), 24f, 24f);
         Label(t.transform, title, new Vector2(width / 2f, 0f), 16, Color.white, width - 40f, 24f, TextAnchor.MiddleLeft);
         t.SetIsOnWithoutNotify(get());
-        t.onValueChanged.AddListener(v => set(v));
+        t.onValueChanged.AddListener(v =>
+        {
+            set(v);
+            Refresh(refreshers);
+        });
         refreshers.Add(() => t.SetIsOnWithoutNotify(get()));
+    }
+
+    private static void Refresh(List<Action> refreshers)
+    {
+        foreach (Action r in refreshers)
+            r();
     }
 
     internal static void Button(Transform parent, string text, Vector2 pos, float w, float h, Action onClick)

@@ -111,7 +111,7 @@ namespace BepInEx.Configuration
                 if (EqualityComparer<T>.Default.Equals(_value, value))
                     return;
                 _value = value;
-                _file.Changed(this);
+                _file.Changed();
             }
         }
 
@@ -120,8 +120,6 @@ namespace BepInEx.Configuration
 
     public sealed class SettingChangedEventArgs : EventArgs
     {
-        public ConfigEntryBase ChangedSetting { get; }
-        public SettingChangedEventArgs(ConfigEntryBase changed) => ChangedSetting = changed;
     }
 
     public class ConfigFile : IEnumerable<ConfigEntryBase>
@@ -163,12 +161,12 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        internal void Changed(ConfigEntryBase entry)
+        internal void Changed()
         {
             if (_loading)
                 return;
             Save();
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
+            SettingChanged?.Invoke(this, new SettingChangedEventArgs());
         }
 
         private void Save()

@@ -12,14 +12,14 @@ public class Heightmap
     [Flags]
     public enum Biome
     {
-        None = 0, Meadows = 1, BlackForest = 2, Swamp = 4, Mountain = 8, Plains = 16, Mistlands = 32,
+        Meadows = 1, BlackForest = 2, Swamp = 4, Mountain = 8, Plains = 16, Mistlands = 32,
         AshLands = 64, DeepNorth = 128, Ocean = 256,
     }
 }
 
 public class MessageHud
 {
-    public enum MessageType { TopLeft, Center }
+    public enum MessageType { TopLeft }
 }
 
 public class WorldGenerator

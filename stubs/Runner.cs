@@ -159,15 +159,15 @@ public static class Runner
                 {
                     Text text => text.text,
                     Slider s => $"[{controls.Count + 1}] slider {s.value.ToString(CultureInfo.InvariantCulture)} ({s.minValue.ToString(CultureInfo.InvariantCulture)} - {s.maxValue.ToString(CultureInfo.InvariantCulture)})",
-                    Toggle tg => $"[{controls.Count + 1}] toggle {(tg.isOn ? "on" : "off")}",
-                    Button => $"[{controls.Count + 1}] button \"{c.gameObject.GetComponentInChildren<Text>()?.text}\"",
+                    Toggle tg => $"[{controls.Count + 1}] toggle {(tg.isOn ? "on" : "off")} \"{Label(c)}\"",
+                    Button => $"[{controls.Count + 1}] button \"{Label(c)}\"",
                     _ => null,
                 };
                 if (c is Slider || c is Toggle || c is Button)
                     controls.Add(c);
                 if (print && shown != null)
                     Console.WriteLine(shown);
-                if (c is Button)
+                if (c is Button || c is Toggle)
                     return;
             }
             foreach (Transform child in t.Children.ToArray())
@@ -178,6 +178,8 @@ public static class Runner
             Console.WriteLine("no window is open");
         return controls;
     }
+
+    private static string Label(Component control) => control.gameObject.GetComponentInChildren<Text>()?.text;
 
     private static void Grass()
     {
