@@ -107,9 +107,11 @@ public static class Runner
                     b.onClick.Invoke();
                 else
                     Console.WriteLine("no button " + w[1] + " in the open windows (see ui)");
+                Frame();
                 break;
             case "set" when w.Length == 3:
                 Set(Control(w[1]), w[2]);
+                Frame();
                 break;
             case "grass":
                 Grass();
