@@ -52,16 +52,15 @@ internal static class UiKit
         s.SetValueWithoutNotify(get());
         s.onValueChanged.AddListener(v =>
         {
-            float snapped = Mathf.Clamp(Mathf.Round(v / step) * step, min, max);
-            s.SetValueWithoutNotify(snapped);
-            shown.text = fmt(snapped);
-            set(snapped);
+            set(Mathf.Clamp(Mathf.Round(v / step) * step, min, max));
+            // O próprio refresher deste slider mostra o valor arredondado.
             Refresh(refreshers);
         });
         refreshers.Add(() =>
         {
-            s.SetValueWithoutNotify(get());
-            shown.text = fmt(get());
+            float value = get();
+            s.SetValueWithoutNotify(value);
+            shown.text = fmt(value);
         });
     }
 
