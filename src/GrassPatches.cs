@@ -83,7 +83,18 @@ internal static class GrassPatches
         {
             // Unity's null check is also true for objects that were already destroyed.
             if (o != null)
+            {
+                // A copy's cached height and its renderers' shadow modes go with it.
+                if (o is GameObject g)
+                {
+                    PrefabHeight.Remove(g);
+                    foreach (InstanceRenderer ir in g.GetComponentsInChildren<InstanceRenderer>(true))
+                        ShadowOrig.Remove(ir);
+                    foreach (Renderer r in g.GetComponentsInChildren<Renderer>(true))
+                        ShadowOrig.Remove(r);
+                }
                 UnityEngine.Object.Destroy(o);
+            }
         }
         Tinted.Clear();
 
@@ -304,6 +315,8 @@ internal static class GrassPatches
             _hiddenRoot.SetActive(false);
             UnityEngine.Object.DontDestroyOnLoad(_hiddenRoot);
         }
+        // The source gets its own shadow modes back first, so the copy records them as its originals.
+        SetShadows(prefab, true);
         GameObject copy = UnityEngine.Object.Instantiate(prefab, _hiddenRoot.transform);
         copy.name = prefab.name + "_" + biome;
         Tinted.Add(copy);

@@ -125,6 +125,12 @@ public class GrassTests
 
         OverrunPlugin.GrassShadows.Value = true;
         Assert.True(ir.CastsShadows);
+
+        // A colour set while shadows are off: the tinted copy casts shadows again when they come back.
+        OverrunPlugin.GrassShadows.Value = false;
+        OverrunPlugin.Biomes[Biome.Meadows].Color.Value = new Color(1f, 0f, 0f, 1f);
+        OverrunPlugin.GrassShadows.Value = true;
+        Assert.True(Game.Entry(cs, "Grass meadows").m_prefab.GetComponentsInChildren<InstanceRenderer>(true)[0].CastsShadows);
     }
 
     [Fact]
