@@ -1,4 +1,3 @@
-using BepInEx.Configuration;
 using HarmonyLib;
 using System.Collections.Generic;
 using System.Linq;
@@ -156,14 +155,14 @@ internal static class GrassPatches
             c.m_amount = Mathf.Max(0, Mathf.RoundToInt(o.Amount * dens * gDens));
             float min = o.Min * low;
             float max = o.Max * high;
-            float groundH = Height(o.Prefab);
+            float meshH = Height(o.Prefab);
             // A height of 0 (no mesh found) or a MaxHeight of 0 means no cap.
-            if (groundH > 0.01f && maxH > 0f)
+            if (meshH > 0.01f && maxH > 0f)
             {
                 // This is the scale at which the blade top reaches maxH metres. For example, a 0.5
                 // m mesh with maxH 0.4 gives cap 0.8, so max 1.2 becomes 0.8 and min is held to at
                 // most 0.68.
-                float cap = maxH / groundH;
+                float cap = maxH / meshH;
                 max = Mathf.Min(max, cap);
                 min = Mathf.Min(min, max * 0.85f);
             }
@@ -172,9 +171,9 @@ internal static class GrassPatches
             c.m_scaleMax = Mathf.Max(min, max);
 
             // Cor por bioma (desmarcada = original): cópia pintada da grama.
-            if (biome != 0 && OverrunPlugin.Biomes.TryGetValue(biome, out OverrunPlugin.BiomeConfig cfg2)
-                && cfg2.Color.Value.a > 0.01f && IsGrass(o.Prefab))
-                c.m_prefab = TintedCopy(o.Prefab, cfg2.Color.Value, biome);
+            if (biome != 0 && OverrunPlugin.Biomes.TryGetValue(biome, out OverrunPlugin.BiomeConfig biomeCfg)
+                && biomeCfg.Color.Value.a > 0.01f && IsGrass(o.Prefab))
+                c.m_prefab = TintedCopy(o.Prefab, biomeCfg.Color.Value, biome);
         }
 
         // Sombra por prefab (também nas cópias pintadas).
@@ -354,7 +353,7 @@ internal static class GrassPatches
         {
             _loggedShader = true;
             Shader sh = src.shader;
-            var props = new System.Collections.Generic.List<string>();
+            var props = new List<string>();
             for (int i = 0; i < sh.GetPropertyCount(); i++)
                 props.Add(sh.GetPropertyName(i));
             OverrunPlugin.Log($"Shader da grama '{sh.name}': " + string.Join(", ", props));
