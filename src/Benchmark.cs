@@ -130,7 +130,7 @@ namespace Overrun
                 // The mod must be on and set to a preset before searching, or no grass renderers
                 // exist to find.
                 GrassPanel.Select(GrassPreset.Medio);
-                yield return new WaitForSecondsRealtime(5f);
+                yield return new WaitForSecondsRealtime(Settle);
                 // The 90-unit radius is measured on the ground plane only, ignoring height.
                 Vector3? grass = FindGrassNear(p.transform.position, 90f, out int count, out string bestName);
                 if (grass != null)
@@ -243,18 +243,18 @@ namespace Overrun
                 mean /= take;
                 // When the mean lies far from the renderer, the matrices are
                 // taken as local and moved into world space.
-                Vector3 mean0 = (mean - ir.transform.position).sqrMagnitude > 300f * 300f
+                Vector3 world = (mean - ir.transform.position).sqrMagnitude > 300f * 300f
                                 && ir.transform.position != Vector3.zero
                     ? ir.transform.TransformPoint(mean)
                     : mean;
-                var patch = new Vector2(mean0.x, mean0.z);
+                var patch = new Vector2(world.x, world.z);
                 if ((patch - new Vector2(center.x, center.z)).magnitude > radius) continue;
                 // Strictly greater, so on a tie the first renderer found is kept.
                 if (count <= bestCount) continue;
                 bestCount = count;
                 // Stripped only for the report text.
                 bestName = ir.gameObject.name.Replace("(Clone)", "").Trim();
-                best = mean0;
+                best = world;
             }
             return best;
         }
