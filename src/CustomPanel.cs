@@ -18,7 +18,7 @@ internal static class CustomPanel
     /// <summary>
     /// Width of the section header labels.
     /// </summary>
-    private const float W = 640f;
+    private const float HeaderWidth = 640f;
 
     private static GameObject _panel;
     private static RectTransform _content;
@@ -49,12 +49,11 @@ internal static class CustomPanel
     {
         // Each build starts a new list of refreshers.
         _refreshers.Clear();
-        GameObject wood = GUIManager.Instance.CreateWoodpanel(
+        _panel = GUIManager.Instance.CreateWoodpanel(
             GUIManager.CustomGUIFront.transform,
             new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, 760, 800, true);
-        wood.name = "Overrun_Personalizar";
-        _panel = wood;
-        Transform p = wood.transform;
+        _panel.name = "Overrun_Personalizar";
+        Transform p = _panel.transform;
 
         UiKit.Label(p, "Overrun — Personalizar", new Vector2(0f, 365f), 30, UiKit.Orange, 700f, 44f, TextAnchor.MiddleCenter);
         UiKit.Label(p, "Todas as opções do mod. As mudanças valem na hora.", new Vector2(0f, 330f), 16, UiKit.Dim, 700f, 24f, TextAnchor.MiddleCenter);
@@ -133,7 +132,7 @@ internal static class CustomPanel
 
     private static void Header(string text)
     {
-        UiKit.Label(Row(46f), text, new Vector2(0f, -4f), 22, UiKit.Orange, W, 32f, TextAnchor.MiddleCenter);
+        UiKit.Label(Row(46f), text, new Vector2(0f, -4f), 22, UiKit.Orange, HeaderWidth, 32f, TextAnchor.MiddleCenter);
     }
 
     private static void Slider(string title, ConfigEntry<float> entry, float min, float max, float step, Func<float, string> fmt, bool marksCustom = true)
